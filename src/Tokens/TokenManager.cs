@@ -356,8 +356,8 @@ namespace Tokens
 
         /// <summary>
         /// Monitors are disposed one by one, and a failure is logged so the others still get
-        /// disposed. Subscribers are cleared, but the singleton and the loaded library stay as they
-        /// were.
+        /// disposed. Subscribers are cleared and the PKCS#11 library is disposed; the singleton
+        /// stays.
         /// </summary>
         public void Dispose()
         {
@@ -395,6 +395,9 @@ namespace Tokens
             TokensChanged = null;
 
             Log.Debug("Card and device monitors are disposed!");
+
+            pkcs11Library?.Dispose();
+            pkcs11Library = null;
         }
 
         /// <summary>
@@ -422,9 +425,10 @@ namespace Tokens
         private Pkcs11InteropFactories CreatePKCS11InteropFactories()
         {
             Pkcs11InteropFactories factories;
-            // Selects the factories for PKCS#11 libraries built with a 64-bit CK_ULONG; the
-            // defaults follow the platform's size.
-            if (LocalSettings.Use64BitCKULong)
+            // Selects the (packed) factories for PKCS#11 libraries built with a 64-bit CK_ULONG
+            // where the platform's CK_ULONG is 4 bytes (Windows); elsewhere the defaults, which
+            // follow the platform's size and struct packing, already use a 64-bit CK_ULONG.
+            if (LocalSettings.Use64BitCKULong && Platform.NativeULongSize == 4)
             {
                 factories = new Pkcs11InteropFactories(
                     new Net.Pkcs11Interop.HighLevelAPI81.Factories.Pkcs11LibraryFactory(),
@@ -631,7 +635,7 @@ namespace Tokens
                      * listing its slot.
                      */
                     if (!slotInfo.SlotFlags.HardwareSlot &&
-                         slotInfo.SlotDescription != SoftToken.ReaderNamePrefix)
+                         !slotInfo.SlotDescription.StartsWith(SoftToken.ReaderNamePrefix))
                     {
                         Log.Debug("Skipping non-hardware slot ({0}): {1}", slot.SlotId, slotInfo.SlotDescription);
                         continue;

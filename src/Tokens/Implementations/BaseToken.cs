@@ -44,28 +44,28 @@ namespace Tokens.Implementations
 		/// <returns>Session object.</returns>
 		protected ISession GetSession(PinType pinType, SessionType sessionType, int retryCount = 0)
 		{
-			// Stays null when sessionType is neither READ_ONLY nor READ_WRITE; the method then
+			// Stays null when sessionType is neither ReadOnly nor ReadWrite; the method then
 			// logs and returns null. An unknown pinType instead throws KeyNotFoundException from
 			// tokenSlots.
 			ISession session = null;
-			if(sessionType == SessionType.READ_ONLY)
+			if(sessionType == SessionType.ReadOnly)
 			{
 				if(!readOnlySessions.ContainsKey(pinType) || readOnlySessions[pinType] == null)
 				{
 					ISlot slot = tokenSlots[pinType];
-					readOnlySessions[pinType] = slot.OpenSession(SessionType.READ_ONLY);
+					readOnlySessions[pinType] = slot.OpenSession(SessionType.ReadOnly);
 					Log.Debug("New R/O session opened (type={0})", pinType);
 				}
 
 				Log.Debug("Returning R/O session (type={0})", pinType);
 				session = readOnlySessions[pinType];
 			}
-			else if(sessionType == SessionType.READ_WRITE)
+			else if(sessionType == SessionType.ReadWrite)
 			{
 				if(!readWriteSessions.ContainsKey(pinType) || readWriteSessions[pinType] == null)
 				{
 					ISlot slot = tokenSlots[pinType];
-					readWriteSessions[pinType] = slot.OpenSession(SessionType.READ_WRITE);
+					readWriteSessions[pinType] = slot.OpenSession(SessionType.ReadWrite);
 					Log.Debug("New R/W session opened (type={0})", pinType);
 				}
 
@@ -138,8 +138,9 @@ namespace Tokens.Implementations
 		/// <param name="searchTemplate"></param>
 		/// <param name="objectDescription"></param>
 		/// <param name="allowMultiple"></param>
+		/// <param name="throwIfNotFound">Throw a TokenException instead of returning null when nothing is found.</param>
 		/// <returns></returns>
-		protected IObjectHandle FindOneObject(ISession session, List<IObjectAttribute> searchTemplate, string objectDescription, bool allowMultiple = true)
+		protected IObjectHandle FindOneObject(ISession session, List<IObjectAttribute> searchTemplate, string objectDescription, bool allowMultiple = true, bool throwIfNotFound = false)
 		{
 			IObjectHandle objectHandle = null;
 			Log.Debug("Searching for object: {0}", objectDescription);
@@ -165,9 +166,10 @@ namespace Tokens.Implementations
 			}
 			else
 			{
-				// Returns null rather than throwing; every caller tests for null and reports
-				// failure in its own way.
+				// Returns null unless throwIfNotFound is set; those callers test for null and
+				// report failure in their own way.
 				Log.Error("Could not find object: {0}", objectDescription);
+				if(throwIfNotFound) throw new TokenException(string.Format("Could not find {0} on token", objectDescription));
 			}
 
 			return objectHandle;
@@ -260,7 +262,7 @@ namespace Tokens.Implementations
 			var certs = new List<X509TokenCertificate>();
 			try
 			{
-				ISession session = GetSession(type, SessionType.READ_ONLY, 0);
+				ISession session = GetSession(type, SessionType.ReadOnly, 0);
 				var certSearchTemplate = new List<IObjectAttribute>()
 				{
 					session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
@@ -314,7 +316,7 @@ namespace Tokens.Implementations
 		{
 			VerifyInitialized();
 			VerifyPINType(type);
-			ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+			ISession session = GetSession(type, SessionType.ReadWrite, 0);
 			StringUtils.ProcessSecureString(currentPin, (currentPinBuf) =>
 			{
 				StringUtils.ProcessSecureString(newPin, (newPinBuf) =>
@@ -346,7 +348,7 @@ namespace Tokens.Implementations
 			VerifyPINType(type);
 			// Login runs on the R/W session. PKCS#11 login state applies to every session of the
 			// application on that token, so the cached R/O session is authenticated too.
-			ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+			ISession session = GetSession(type, SessionType.ReadWrite, 0);
 			StringUtils.ProcessSecureString(pin, (pinBuf) =>
 			{
 				// The Signature PIN is presented as CKU_CONTEXT_SPECIFIC, the user type PKCS#11
@@ -369,7 +371,7 @@ namespace Tokens.Implementations
 		{
 			VerifyInitialized();
 			VerifyPINType(type);
-			ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+			ISession session = GetSession(type, SessionType.ReadWrite, 0);
 			try
 			{
 				session.Logout();
@@ -393,7 +395,7 @@ namespace Tokens.Implementations
 			VerifyPINType(type);
 			byte[] signature = null;
 			// When the certificate or key is not found this returns null rather than throwing.
-			ISession session = GetSession(type, SessionType.READ_ONLY, 0);
+			ISession session = GetSession(type, SessionType.ReadOnly, 0);
 			if(FindKeyHandle(session, certificate, true, out IObjectHandle privateKeyHandle, out byte[] ckaId))
 			{
 				signature = session.Sign(mechanism, privateKeyHandle, data);
@@ -406,7 +408,7 @@ namespace Tokens.Implementations
 			VerifyInitialized();
 			VerifyPINType(type);
 			byte[] cleartext = null;
-			ISession session = GetSession(type, SessionType.READ_ONLY, 0);
+			ISession session = GetSession(type, SessionType.ReadOnly, 0);
 			if(FindKeyHandle(session, certificate, true, out IObjectHandle privateKeyHandle, out byte[] ckaId))
 			{
 				cleartext = session.Decrypt(mechanism, privateKeyHandle, encryptedData);
@@ -420,7 +422,7 @@ namespace Tokens.Implementations
 			VerifyPINType(type);
 			bool verified = false;
 			// FindKeyHandle uses CKA_ID which can contain PIN protected data i.e. use a RW session.
-			ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+			ISession session = GetSession(type, SessionType.ReadWrite, 0);
 			if(FindKeyHandle(session, certificate, false, out IObjectHandle publicKeyHandle, out byte[] ckaId))
 			{
 				session.Verify(mechanism, publicKeyHandle, data, signature, out verified);
@@ -445,7 +447,7 @@ namespace Tokens.Implementations
 			List<IObjectAttribute> pubAttribs;
 			Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters rsaKeyParams = null;
 			// GetOrGenerateKeyPair uses RW session since we need access to PIN protected operations.
-			ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+			ISession session = GetSession(type, SessionType.ReadWrite, 0);
 			if(GetOrGenerateKeyPair(session, keySpec, out var publicKeyHandle, out var privateKeyHandle, out byte[] ckaId))
 			{
 				List<CKA> requiredPublicKeyAttributes = new List<CKA>() { CKA.CKA_KEY_TYPE, CKA.CKA_MODULUS, CKA.CKA_PUBLIC_EXPONENT };
@@ -528,7 +530,7 @@ namespace Tokens.Implementations
 			foreach(PinType type in GetSupportedPINTypes())
 			{
 				// Locate matching public key handle by searching for CKA_MODULUS/CKA_PUBLIC_EXPONENT.
-				ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+				ISession session = GetSession(type, SessionType.ReadWrite, 0);
 				publicKeyHandle = FindOneObject(
 					session,
 					new List<IObjectAttribute> {
@@ -590,7 +592,7 @@ namespace Tokens.Implementations
 			{
 				// Search for certificate object handle.
 				// Requires access to protected attributes hence the RW session.
-				ISession session = GetSession(type, SessionType.READ_WRITE, 0);
+				ISession session = GetSession(type, SessionType.ReadWrite, 0);
 				Log.Debug("Searching for certificate to delete (PinType = {0}, issuer = {1}, subject = {2}, serialnumber = {3}", type, HexUtils.ToHexString(loadedCertIssuerDN), HexUtils.ToHexString(loadedCertSubjectDN), HexUtils.ToHexString(loadedCertSerialNr));
 				List<IObjectAttribute> certSearchTemplate = new List<IObjectAttribute>
 				{
@@ -686,14 +688,10 @@ namespace Tokens.Implementations
 			// A null keySpec is caught here as well, through the null-conditional operator.
 			if(keySpec?.KeyId == null) throw new NotImplementedException("Unspecified key ID is not supported");
 
-			// Insert some magic here to get/generate correct CKA_ID.
-			// For now we do one of the following:
-			//  - KeyId != null -> use as CKA_ID (ASCII)
-			ckaId = System.Text.Encoding.ASCII.GetBytes(keySpec.KeyId);
-
+			// The CKA_ID comes from FindKeyHandle, which token implementations override; the
+			// default uses the key ID itself (ASCII) as CKA_ID.
 			// First, check if key pair already exists on token
-			privateKeyHandle = FindOneObject(session, GetKeySearchTemplate(session, ckaId, true), string.Format("private key with CKA_ID = {0}", Common.Utils.HexUtils.ToHexString(ckaId)), true);
-			if(privateKeyHandle != null)
+			if(FindKeyHandle(session, keySpec.KeyId, true, out privateKeyHandle, out ckaId))
 			{
 				Log.Debug("Using existing key pair (Key ID = {0})", keySpec.KeyId);
 				// Get public key.

@@ -292,9 +292,8 @@ namespace Tokens.Implementations
                 {
                     var pinRetriesAttributeList = session.GetAttributeValue(hwObjectHandle,
                         new List<CKA> {(CKA) ETCKA_RETRY_IMPORT_PIN});
-                    // Fewer than 2 retries left (1 or 0) counts as the final try. A blocked PIN
-                    // therefore also reports true.
-                    if (pinRetriesAttributeList[0].GetValueAsUlong() < 2) return true;
+                    // Exactly one retry left is the final try; a blocked PIN (0) is not.
+                    if (pinRetriesAttributeList[0].GetValueAsUlong() == 1) return true;
                     return false;
                 }
 

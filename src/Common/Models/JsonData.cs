@@ -1,0 +1,9 @@
+namespace Common.Models
+{
+    /// <summary>
+    /// Base of the models that are exchanged as JSON through Newtonsoft.
+    /// </summary>
+    public abstract class JsonData<T>
+    {
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Security;
+using Common.Models;
+using Tokens;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tokens.Tests
+{
+    /// <summary>
+    /// A SoftHSM token directory of this test run's own, and TokenManager.Instance started over it.
+    /// </summary>
+    public static class Hsm
+    {
+        public const string SoftHsmLibrary = "/usr/lib/softhsm/libsofthsm2.so";
+        public const string SoftTokenEntry = "0102030405060708090A0B0C0D0E0F;FFFFFFFFFFFFFFFFFFFFFFFFFFFFFF;Tokens.Implementations.SoftToken";
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "tokens-tests-" + Process.GetCurrentProcess().Id);
+        private static readonly string TokenFolder = Path.Combine(Folder, "tokens");
+
+        static Hsm()
+        {
+            Directory.CreateDirectory(TokenFolder);
+            string conf = Path.Combine(Folder, "softhsm2.conf");
+            File.WriteAllText(conf, "directories.tokendir = " + TokenFolder + "\nobjectstore.backend = file\nlog.level = ERROR\n");
+            Environment.SetEnvironmentVariable("SOFTHSM2_CONF", conf);
+        }
+
+        public class Settings : ILocalConfiguration
+        {
+            public List<string> TokenImplementations { get; set; } = new List<string>();
+            public List<string> Pkcs11LibraryPaths { get; set; } = new List<string> { SoftHsmLibrary };
+            public bool Use64BitCKULong { get; set; }
+        }
+
+        /// <summary>
+        /// Removes every token, then creates one per label (PIN 1234, SO PIN 123456).
+        /// Returns their serial numbers.
+        /// </summary>
+        public static List<string> CreateTokens(params string[] labels)
+        {
+            TokenManager.Instance.Dispose();
+            foreach (string dir in Directory.GetDirectories(TokenFolder)) Directory.Delete(dir, true);
+            var serials = new List<string>();
+            foreach (string label in labels)
+            {
+                string output = Run("softhsm2-util", "--init-token --free --label \"" + label + "\" --pin 1234 --so-pin 123456");
+                // The new token's slot (a 32-bit number) ends its serial number in hex.
+                ulong slot = ulong.Parse(output.Substring(output.LastIndexOf("slot ") + 5).Trim());
+                serials.Add(ShowSerial(slot));
+            }
+            return serials;
+        }
+
+        private static string ShowSerial(ulong slot)
+        {
+            string[] lines = Run("softhsm2-util", "--show-slots").Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (lines[i].Trim() == "Slot " + slot)
+                {
+                    for (int j = i; j < lines.Length; j++)
+                    {
+                        if (lines[j].Trim().StartsWith("Serial number:")) return lines[j].Split(':')[1].Trim();
+                    }
+                }
+            }
+            throw new InvalidOperationException("No serial for slot " + slot);
+        }
+
+        public static ITokenManager Start(Settings settings)
+        {
+            TokenManager.Instance.Dispose();
+            return TokenManager.Instance.Initialize(settings);
+        }
+
+        public static ITokenManager Start(params string[] implementations)
+        {
+            return Start(new Settings { TokenImplementations = new List<string>(implementations) });
+        }
+
+        public static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (char c in text) secure.AppendChar(c);
+            return secure;
+        }
+
+        public static string Run(string file, string arguments)
+        {
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new InvalidOperationException(file + " " + arguments + ": " + output);
+                return output;
+            }
+        }
+    }
+}
