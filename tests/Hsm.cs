@@ -82,6 +82,24 @@ namespace Tokens.Tests
             return Start(new Settings { TokenImplementations = new List<string>(implementations) });
         }
 
+        /// <summary>
+        /// Puts the card stand-in (stubs/card) with this ATR into a vpcd reader; disposing the
+        /// process removes the card.
+        /// </summary>
+        public static Process InsertCard(string atr, int port = 35963)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "stubs/card/vpcd_card.py"))) folder = Path.GetDirectoryName(folder);
+            return Process.Start(new ProcessStartInfo("python3", Path.Combine(folder, "stubs/card/vpcd_card.py") + " " + atr + " " + port) { UseShellExecute = false });
+        }
+
+        public static void RemoveCard(Process card)
+        {
+            card.Kill();
+            card.WaitForExit();
+            card.Dispose();
+        }
+
         public static SecureString Secure(string text)
         {
             var secure = new SecureString();
