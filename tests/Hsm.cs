@@ -45,14 +45,14 @@ namespace Tokens.Tests
             TokenManager.Instance.Dispose();
             foreach (string dir in Directory.GetDirectories(TokenFolder)) Directory.Delete(dir, true);
             var serials = new List<string>();
-            foreach (string label in labels)
-            {
-                string output = Run("softhsm2-util", "--init-token --free --label \"" + label + "\" --pin 1234 --so-pin 123456");
-                // The new token's slot (a 32-bit number) ends its serial number in hex.
-                ulong slot = ulong.Parse(output.Substring(output.LastIndexOf("slot ") + 5).Trim());
-                serials.Add(ShowSerial(slot));
-            }
+            foreach (string label in labels) serials.Add(CreateToken(label));
             return serials;
+        }
+
+        public static string CreateToken(string label, string pin = "1234", string soPin = "123456")
+        {
+            string output = Run("softhsm2-util", "--init-token --free --label \"" + label + "\" --pin " + pin + " --so-pin " + soPin);
+            return ShowSerial(ulong.Parse(output.Substring(output.LastIndexOf("slot ") + 5).Trim()));
         }
 
         private static string ShowSerial(ulong slot)
@@ -88,17 +88,54 @@ namespace Tokens.Tests
         /// </summary>
         public static Process InsertCard(string atr, int port = 35963)
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(folder, "stubs/card/vpcd_card.py"))) folder = Path.GetDirectoryName(folder);
-            return Process.Start(new ProcessStartInfo("python3", Path.Combine(folder, "stubs/card/vpcd_card.py") + " " + atr + " " + port) { UseShellExecute = false });
+            var card = Process.Start(new ProcessStartInfo("python3", Stub("card/vpcd_card.py") + " " + atr + " " + port) { UseShellExecute = false });
+            WaitForAtr(port, atr);
+            return card;
         }
 
-        public static void RemoveCard(Process card)
+        public static void RemoveCard(Process card, int port = 35963)
         {
             card.Kill();
             card.WaitForExit();
             card.Dispose();
+            WaitForAtr(port, null);
         }
+
+        /// <summary>
+        /// Waits until pcscd reads this ATR (null: no card) in the vpcd reader on that port.
+        /// </summary>
+        private static void WaitForAtr(int port, string atr)
+        {
+            string reader = port == 35963 ? "Virtual PCD 00 00" : "Virtual PCD 00 01";
+            for (int i = 0; i < 100; i++)
+            {
+                string read = null;
+                try
+                {
+                    using (var context = PCSC.ContextFactory.Instance.Establish(PCSC.SCardScope.System))
+                    using (var card = context.ConnectReader(reader, PCSC.SCardShareMode.Shared, PCSC.SCardProtocol.Any))
+                    {
+                        read = Common.Utils.HexUtils.ToHexString(card.GetAttrib(PCSC.SCardAttribute.AtrString));
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                if (read == atr) return;
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// A file under stubs/, found upwards from the test assembly.
+        /// </summary>
+        public static string Stub(string path)
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder);
+            return Path.Combine(folder, "stubs", path);
+        }
+
 
         public static SecureString Secure(string text)
         {

@@ -109,7 +109,7 @@ namespace Tokens.Tests
                 var card = Hsm.InsertCard(CardAtr, port);
                 Assert.True(events.Wait(), "no event on insert");
                 Assert.Equal(CardAtr, Common.Utils.HexUtils.ToHexString(Assert.IsType<CardEventArgs>(events.Args.Last()).Atr));
-                Hsm.RemoveCard(card);
+                Hsm.RemoveCard(card, port);
                 Assert.True(events.Wait(), "no event on removal");
             }
             Assert.NotSame(before, manager.GetAvailableTokens().Single());
