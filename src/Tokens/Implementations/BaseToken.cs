@@ -731,8 +731,8 @@ namespace Tokens.Implementations
 				Log.Debug("Keypair successfully generated");
 			}
 
-			// ckaId is always non-null at this point. The result depends on both handles; in the
-			// existing-key branch the public key may be missing.
+			// ckaId is null only when FindKeyHandle knows no CKA_ID for the key ID. The result
+			// depends on both handles; in the existing-key branch the public key may be missing.
 			return publicKeyHandle != null && privateKeyHandle != null && ckaId != null;
 		}
 
