@@ -2,9 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security;
 using Common.Models;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
+using Net.Pkcs11Interop.HighLevelAPI.Factories;
+using Token.Models;
 using Tokens;
+using Tokens.Implementations;
+using Tokens.Models;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +25,9 @@ namespace Tokens.Tests
     {
         public const string SoftHsmLibrary = "/usr/lib/softhsm/libsofthsm2.so";
         public const string SoftTokenEntry = "0102030405060708090A0B0C0D0E0F;FFFFFFFFFFFFFFFFFFFFFFFFFFFFFF;Tokens.Implementations.SoftToken";
+        public static readonly MechanismFactory Mechanisms = new MechanismFactory();
+        public static readonly KeySpec IdentificationKey = new KeySpec { Algorithm = AlgorithmType.Rsa, Specification = "2048", Type = KeySpecType.Auth, KeyId = AvailableKeyIds.AuthenticationKey1 };
+        public static readonly KeySpec SignatureKey = new KeySpec { Algorithm = AlgorithmType.Rsa, Specification = "2048", Type = KeySpecType.Sign, KeyId = AvailableKeyIds.SignatureKey1 };
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "tokens-tests-" + Process.GetCurrentProcess().Id);
         private static readonly string TokenFolder = Path.Combine(Folder, "tokens");
 
@@ -136,6 +146,47 @@ namespace Tokens.Tests
             return Path.Combine(folder, "stubs", path);
         }
 
+
+        /// <summary>
+        /// Starts TokenManager over a middleware stand-in library with the card's ATR mapped to
+        /// the given class.
+        /// </summary>
+        public static ITokenManager StartCard(string library, string atr, string implementation)
+        {
+            return Start(new Settings
+            {
+                Pkcs11LibraryPaths = new List<string> { Stub("middleware/" + library) },
+                TokenImplementations = { SoftTokenEntry, atr + ";" + new string('F', atr.Length) + ";Tokens.Implementations." + implementation }
+            });
+        }
+
+        /// <summary>
+        /// The objects on the slot of that PIN type matching the attributes (byte[] or numbers).
+        /// </summary>
+        public static List<IObjectHandle> Find(IToken token, PinType type, params (CKA, object)[] attributes)
+        {
+            using (ISession session = token.GetTokenSlots()[type].OpenSession(SessionType.ReadOnly))
+            {
+                var factory = session.Factories.ObjectAttributeFactory;
+                return session.FindAllObjects(attributes.Select(a => a.Item2 is byte[] bytes ? factory.Create(a.Item1, bytes) : factory.Create(a.Item1, Convert.ToUInt64(a.Item2))).ToList());
+            }
+        }
+
+        /// <summary>
+        /// A key pair made as a personalisation tool would, with a fixed CKA_ID. Returns its modulus.
+        /// </summary>
+        public static byte[] MakeKeyPair(IToken token, byte[] ckaId)
+        {
+            using (ISession session = token.GetTokenSlots()[PinType.Authentication].OpenSession(SessionType.ReadWrite))
+            {
+                var factory = session.Factories.ObjectAttributeFactory;
+                session.GenerateKeyPair(session.Factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS_KEY_PAIR_GEN),
+                    new List<IObjectAttribute> { factory.Create(CKA.CKA_TOKEN, true), factory.Create(CKA.CKA_PRIVATE, false), factory.Create(CKA.CKA_VERIFY, true), factory.Create(CKA.CKA_MODULUS_BITS, 2048UL), factory.Create(CKA.CKA_ID, ckaId) },
+                    new List<IObjectAttribute> { factory.Create(CKA.CKA_TOKEN, true), factory.Create(CKA.CKA_PRIVATE, true), factory.Create(CKA.CKA_SIGN, true), factory.Create(CKA.CKA_ID, ckaId) },
+                    out IObjectHandle publicKey, out IObjectHandle privateKey);
+                return session.GetAttributeValue(publicKey, new List<CKA> { CKA.CKA_MODULUS })[0].GetValueAsByteArray();
+            }
+        }
 
         public static SecureString Secure(string text)
         {

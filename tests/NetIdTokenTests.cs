@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Net.Pkcs11Interop.HighLevelAPI.Factories;
-using Token.Models;
 using Tokens.Implementations;
 using Tokens.Models;
 using Tokens.Models.Exceptions;
@@ -17,25 +14,14 @@ namespace Tokens.Tests
 {
     /// <summary>
     /// Two SoftHSM tokens, "Identification" (PIN 1234, SO PIN 123456) and "Signature" (5678,
-    /// 567890), shown as one Net iD card by the middleware stand-in, with the card stand-in in
-    /// "Virtual PCD 00 00".
+    /// 567890), shown as one Net iD card by the middleware stand-in.
     /// </summary>
-    public class NetIdTokenTests : IDisposable
+    public class NetIdTokenTests : StandInCardTests
     {
         private const string CardAtr = "3B7F96000080318065B0846160FB120FFD829000";
-        private static readonly MechanismFactory Mechanisms = new MechanismFactory();
-        private readonly Process card;
 
-        public NetIdTokenTests()
+        public NetIdTokenTests() : base(CardAtr, "9752001234")
         {
-            Environment.SetEnvironmentVariable("STANDIN_READER", "Virtual PCD 00 00");
-            Environment.SetEnvironmentVariable("STANDIN_SERIAL", "9752001234");
-            card = Hsm.InsertCard(CardAtr);
-        }
-
-        public void Dispose()
-        {
-            Hsm.RemoveCard(card);
         }
 
         private static IToken Token(string implementation = "NetIDToken", bool signatureOnly = false)
@@ -43,20 +29,12 @@ namespace Tokens.Tests
             Hsm.CreateTokens();
             if (!signatureOnly) Hsm.CreateToken("Identification");
             Hsm.CreateToken("Signature", "5678", "567890");
-            return SacTokenTests.StartCard("libiidp11.so", CardAtr, implementation).GetAvailableTokens().SingleOrDefault();
+            return Hsm.StartCard("libiidp11.so", CardAtr, implementation).GetAvailableTokens().SingleOrDefault();
         }
 
         private static string Label(ISlot slot)
         {
             return slot.GetTokenInfo().Label;
-        }
-
-        private static int PrivateKeys(IToken token, PinType type)
-        {
-            using (ISession session = token.GetTokenSlots()[type].OpenSession(SessionType.ReadOnly))
-            {
-                return session.FindAllObjects(new List<IObjectAttribute> { session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY) }).Count;
-            }
         }
 
         [Fact]
@@ -100,18 +78,18 @@ namespace Tokens.Tests
             byte[] data = Encoding.UTF8.GetBytes("data to sign");
             foreach (var (type, pin, keySpec) in new[]
             {
-                (PinType.Authentication, "1234", new KeySpec { Algorithm = AlgorithmType.Rsa, Specification = "2048", Type = KeySpecType.Auth, KeyId = AvailableKeyIds.AuthenticationKey1 }),
-                (PinType.Signature, "5678", new KeySpec { Algorithm = AlgorithmType.Rsa, Specification = "2048", Type = KeySpecType.Sign, KeyId = AvailableKeyIds.SignatureKey1 })
+                (PinType.Authentication, "1234", Hsm.IdentificationKey),
+                (PinType.Signature, "5678", Hsm.SignatureKey)
             })
             {
                 token.Login(type, Hsm.Secure(pin));
                 var certificate = ca.Issue(token.GenerateCsr(type, "CN=Card Holder, O=Test Org", keySpec));
                 token.DownloadCertificate(certificate);
                 Assert.Equal(certificate.Thumbprint, Assert.Single(token.GetCertificates(type)).Thumbprint);
-                byte[] signature = token.Sign(type, certificate, data, Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS));
+                byte[] signature = token.Sign(type, certificate, data, Hsm.Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS));
                 Assert.True(((RSACryptoServiceProvider)certificate.PublicKey.Key).VerifyData(data, "SHA256", signature));
-                Assert.True(token.Verify(type, certificate, data, signature, Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS)));
-                Assert.Equal(1, PrivateKeys(token, type));
+                Assert.True(token.Verify(type, certificate, data, signature, Hsm.Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS)));
+                Assert.Equal(1, Hsm.Find(token, type, (CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)).Count);
             }
         }
 
@@ -137,10 +115,10 @@ namespace Tokens.Tests
         {
             IToken token = Token("LegacyNetIDToken");
             token.Login(PinType.Authentication, Hsm.Secure("1234"));
-            byte[] modulus = SacTokenTests.MakeKeyPair(token, new byte[] { 0x45 });
-            var csr = token.GenerateCsr(PinType.Authentication, "CN=Card Holder", new KeySpec { Specification = "2048", Type = KeySpecType.Auth, KeyId = AvailableKeyIds.AuthenticationKey1 });
+            byte[] modulus = Hsm.MakeKeyPair(token, new byte[] { 0x45 });
+            var csr = token.GenerateCsr(PinType.Authentication, "CN=Card Holder", Hsm.IdentificationKey);
             Assert.Equal(modulus, ((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)csr.GetPublicKey()).Modulus.ToByteArrayUnsigned());
-            Assert.Equal(1, PrivateKeys(token, PinType.Authentication));
+            Assert.Single(Hsm.Find(token, PinType.Authentication, (CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)));
         }
     }
 }

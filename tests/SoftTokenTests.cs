@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Net.Pkcs11Interop.HighLevelAPI.Factories;
 using Newtonsoft.Json;
 using Token.Models;
 using Tokens.Implementations;
@@ -16,8 +15,6 @@ namespace Tokens.Tests
 {
     public class SoftTokenTests
     {
-        private static readonly MechanismFactory Mechanisms = new MechanismFactory();
-        private static readonly KeySpec Identification = new KeySpec { Algorithm = AlgorithmType.Rsa, Specification = "2048", Type = KeySpecType.Auth, KeyId = AvailableKeyIds.AuthenticationKey1 };
         private static IToken Token()
         {
             Hsm.CreateTokens("Identification and Signature");
@@ -27,18 +24,6 @@ namespace Tokens.Tests
         private static CKR LoginError(IToken token, PinType type, string pin)
         {
             return Assert.Throws<Pkcs11Exception>(() => token.Login(type, Hsm.Secure(pin))).RV;
-        }
-
-        /// <summary>
-        /// Private keys on the token with this CKA_ID.
-        /// </summary>
-        private static int PrivateKeys(IToken token, byte[] ckaId)
-        {
-            using (ISession session = token.GetTokenSlots()[PinType.Authentication].OpenSession(SessionType.ReadOnly))
-            {
-                var factory = session.Factories.ObjectAttributeFactory;
-                return session.FindAllObjects(new List<IObjectAttribute> { factory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), factory.Create(CKA.CKA_ID, ckaId) }).Count;
-            }
         }
 
         [Fact]
@@ -101,13 +86,13 @@ namespace Tokens.Tests
             token.Login(PinType.Authentication, Hsm.Secure("1234"));
 
             // GenerateCsr: signed by a new key pair with SoftToken's CKA_ID, reused the second time.
-            var csr = token.GenerateCsr(PinType.Authentication, "CN=Test User, O=Test Org", Identification);
+            var csr = token.GenerateCsr(PinType.Authentication, "CN=Test User, O=Test Org", Hsm.IdentificationKey);
             Assert.True(csr.Verify());
             Assert.Equal("CN=Test User,O=Test Org", csr.GetCertificationRequestInfo().Subject.ToString());
-            Assert.Equal(1, PrivateKeys(token, new byte[] { 0x42 }));
-            var again = token.GenerateCsr(PinType.Authentication, "CN=Test User, O=Test Org", Identification);
+            Assert.Single(Hsm.Find(token, PinType.Authentication, (CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), (CKA.CKA_ID, new byte[] { 0x42 })));
+            var again = token.GenerateCsr(PinType.Authentication, "CN=Test User, O=Test Org", Hsm.IdentificationKey);
             Assert.Equal(csr.GetPublicKey(), again.GetPublicKey());
-            Assert.Equal(1, PrivateKeys(token, new byte[] { 0x42 }));
+            Assert.Single(Hsm.Find(token, PinType.Authentication, (CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY), (CKA.CKA_ID, new byte[] { 0x42 })));
 
             // DownloadCertificate: beside its key pair, listed with the label "CN, O".
             var ca = new TestCa();
@@ -125,13 +110,13 @@ namespace Tokens.Tests
 
             // Sign, Verify and Decrypt with the certificate's key.
             byte[] data = Encoding.UTF8.GetBytes("data to sign");
-            byte[] signature = token.Sign(PinType.Authentication, certificate, data, Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS));
+            byte[] signature = token.Sign(PinType.Authentication, certificate, data, Hsm.Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS));
             var publicKey = (RSACryptoServiceProvider)certificate.PublicKey.Key;
             Assert.True(publicKey.VerifyData(data, "SHA256", signature));
-            Assert.True(token.Verify(PinType.Authentication, certificate, data, signature, Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS)));
-            Assert.False(token.Verify(PinType.Authentication, certificate, Encoding.UTF8.GetBytes("altered"), signature, Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS)));
+            Assert.True(token.Verify(PinType.Authentication, certificate, data, signature, Hsm.Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS)));
+            Assert.False(token.Verify(PinType.Authentication, certificate, Encoding.UTF8.GetBytes("altered"), signature, Hsm.Mechanisms.Create(CKM.CKM_SHA256_RSA_PKCS)));
             byte[] encrypted = publicKey.Encrypt(data, false);
-            Assert.Equal(data, token.Decrypt(PinType.Authentication, certificate, encrypted, Mechanisms.Create(CKM.CKM_RSA_PKCS)));
+            Assert.Equal(data, token.Decrypt(PinType.Authentication, certificate, encrypted, Hsm.Mechanisms.Create(CKM.CKM_RSA_PKCS)));
 
             // DeleteCertificate: gone, and a second delete finds nothing.
             token.DeleteCertificate(certificate);

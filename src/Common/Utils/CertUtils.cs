@@ -1,4 +1,3 @@
-
 namespace Common.Utils
 {
     public static class CertUtils
