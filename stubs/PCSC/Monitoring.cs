@@ -1,5 +1,5 @@
 // Stand-in for pcsc-sharp's PCSC.Monitoring (see PCSC.cs): card and device monitors that each run
-// on their own thread, wait in SCardGetStatusChange and are stopped with SCardCancel.
+// on their own thread, wait in SCardGetStatusChange with a timeout and are stopped with SCardCancel.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -103,7 +103,7 @@ namespace PCSC.Monitoring
             OnStarted(context);
             while (!cancelled)
             {
-                long rc = (long)Native.SCardGetStatusChange(context.Handle, Native.Infinite, states, (IntPtr)1);
+                long rc = (long)Native.SCardGetStatusChange(context.Handle, Native.WaitTimeout, states, (IntPtr)1);
                 if (cancelled || rc == Native.SCARD_E_CANCELLED) break;
                 if (rc == Native.SCARD_E_TIMEOUT) continue;
                 if (rc != 0)

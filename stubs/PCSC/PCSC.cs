@@ -123,7 +123,8 @@ namespace PCSC
         internal const long SCARD_E_NO_READERS_AVAILABLE = 0x8010002E;
         internal const long SCARD_STATE_CHANGED = 0x0002;
         internal const long SCARD_STATE_PRESENT = 0x0020;
-        internal static readonly IntPtr Infinite = (IntPtr)0xFFFFFFFF;
+        // Milliseconds a monitor waits at a time, so that it sees a Cancel that came before its wait.
+        internal static readonly IntPtr WaitTimeout = (IntPtr)500;
 
         [StructLayout(LayoutKind.Sequential)]
         internal struct ReaderState
