@@ -30,7 +30,7 @@ namespace Example
             ITokenManager manager = TokenManager.Instance.Initialize(settings);
             try
             {
-                foreach (ReaderInfo reader in manager.GetAvailableReaders())
+                foreach (ReaderInfo reader in manager.GetAvailableReaders() ?? new List<ReaderInfo>())
                 {
                     Console.WriteLine("Reader: {0} (token: {1}, serial: {2})", reader.ReaderId, reader.HasToken, reader.TokenId);
                 }

@@ -7,7 +7,6 @@ using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Tokens.Implementations;
 using Tokens.Models;
-using Tokens.Models.Exceptions;
 using Xunit;
 
 namespace Tokens.Tests
@@ -48,10 +47,10 @@ namespace Tokens.Tests
         }
 
         [Fact]
-        public void SerialNumberIsReadFromTheCardSerialNumberObject()
+        public void SerialNumberIsReadFromTheCardSerialNumberObjectElsePkcs11()
         {
             IToken token = Token();
-            Assert.Throws<TokenException>(() => token.GetSerialNumber());
+            Assert.Equal("9752001234", token.GetSerialNumber());
             using (ISession session = token.GetTokenSlots()[PinType.Authentication].OpenSession(SessionType.ReadWrite))
             {
                 var factory = session.Factories.ObjectAttributeFactory;

@@ -86,6 +86,12 @@ namespace Tokens.Tests
         public void UnblockBothPinsWithThePuk()
         {
             IToken token = Token();
+            foreach (PinType type in new[] { PinType.Authentication, PinType.Signature })
+            {
+                Assert.Equal(CKR.CKR_PIN_LEN_RANGE, Assert.Throws<Pkcs11Exception>(() => token.UnblockPIN(type, Hsm.Secure("1"), Hsm.Secure("123456"))).RV);
+                token.Login(type, Hsm.Secure("1234"));
+                token.Logout(type);
+            }
             token.UnblockPIN(PinType.Authentication, Hsm.Secure("1111"), Hsm.Secure("123456"));
             token.Login(PinType.Authentication, Hsm.Secure("1111"));
             token.Logout(PinType.Authentication);

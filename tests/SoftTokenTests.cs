@@ -50,6 +50,9 @@ namespace Tokens.Tests
         public void UnblockPinWithThePukSetsTheNewPinAndRefillsTheCounter()
         {
             IToken token = Token();
+            Assert.Equal(CKR.CKR_PIN_LEN_RANGE, Assert.Throws<Pkcs11Exception>(() => token.UnblockPIN(PinType.Authentication, Hsm.Secure("1"), Hsm.Secure("123456"))).RV);
+            token.Login(PinType.Authentication, Hsm.Secure("1234"));
+            token.Logout(PinType.Authentication);
             LoginError(token, PinType.Authentication, "0000");
             LoginError(token, PinType.Authentication, "0000");
             token.UnblockPIN(PinType.Authentication, Hsm.Secure("4321"), Hsm.Secure("123456"));
@@ -67,6 +70,7 @@ namespace Tokens.Tests
             }
             Assert.False(token.IsPukBlocked(PinType.Authentication));
             Assert.Equal(CKR.CKR_PIN_LOCKED, Assert.Throws<Pkcs11Exception>(() => token.UnblockPIN(PinType.Authentication, Hsm.Secure("4321"), Hsm.Secure("000000"))).RV);
+            Assert.Equal(CKR.CKR_PIN_LOCKED, Assert.Throws<Pkcs11Exception>(() => token.UnblockPIN(PinType.Authentication, Hsm.Secure("4321"), Hsm.Secure("123456"))).RV);
             Assert.True(token.IsPukBlocked(PinType.Signature));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Net.Pkcs11Interop.Common;
@@ -77,7 +78,7 @@ namespace Tokens.Tests
             Assert.Equal(2, refreshed.Count);
             Assert.Empty(refreshed.Intersect(first));
 
-            manager = Hsm.Start(new Hsm.Settings { Pkcs11LibraryPaths = new List<string>() });
+            manager = Hsm.Start(new Hsm.Settings { Pkcs11LibraryPaths = new List<string> { "/nonexistent/libpkcs11.so" } });
             Assert.Null(manager.GetAvailableTokens());
             Assert.Null(manager.GetAvailableReaders());
         }
@@ -113,6 +114,28 @@ namespace Tokens.Tests
                 Assert.True(events.Wait(), "no event on removal");
             }
             Assert.NotSame(before, manager.GetAvailableTokens().Single());
+        }
+
+        [Fact]
+        public void InitializeAgainStopsTheEarlierMonitors()
+        {
+            Hsm.CreateTokens("Identification and Signature");
+            Hsm.Start(Hsm.SoftTokenEntry);
+            var manager = TokenManager.Instance.Initialize(new Hsm.Settings { TokenImplementations = { Hsm.SoftTokenEntry } });
+            Assert.Single(manager.GetAvailableTokens());
+            Assert.Single(Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator), p => p == Path.GetDirectoryName(Hsm.SoftHsmLibrary));
+            var events = new Events();
+            manager.TokensChanged += events.Handler;
+            var card = Hsm.InsertCard(CardAtr);
+            try
+            {
+                Assert.True(events.Wait(), "no event on insert");
+                Assert.False(events.Wait(2), "event from the earlier monitors");
+            }
+            finally
+            {
+                Hsm.RemoveCard(card);
+            }
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace Tokens
 
         /// <summary>
         /// May be called again: the cached token list is dropped so the next GetAvailableTokens
-        /// rebuilds it. A new set of monitors is started on every call.
+        /// rebuilds it, and the earlier call's monitors are stopped before a new set is started.
         /// </summary>
         public ITokenManager Initialize(ILocalConfiguration settings, IPkcs11Library library = null)
         {
@@ -79,6 +79,9 @@ namespace Tokens
                 {
                     Log.Debug("Re-initializing token manager as it was alrady initialized");
                     availableTokens = null;
+                    // The device monitor goes first, so it no longer changes cardMonitors.
+                    deviceMonitor?.Dispose();
+                    cardMonitors?.Values.ToList().ForEach(monitor => monitor.Dispose());
                 }
 
                 // Set before the library is loaded, because LoadPKCS11Library reads the library
@@ -88,6 +91,10 @@ namespace Tokens
                 if (library == null)
                 {
                     Log.Debug("Initializing TokenManager using default PKCS#11 library");
+                    // A library loaded by an earlier call is released first, and not kept if
+                    // loading fails.
+                    pkcs11Library?.Dispose();
+                    pkcs11Library = null;
                     pkcs11Library = LoadPKCS11Library();
                 }
                 else
@@ -155,6 +162,10 @@ namespace Tokens
                             try
                             {
                                 Log.Debug("Getting available tokens (tokensChanged={0}, refresh={1})", tokensChanged, refresh);
+                                // Cleared before the slots are read, so a change event during the
+                                // reload marks the new list stale again. A failed reload is not
+                                // retried until another change event or an explicit refresh.
+                                tokensChanged = false;
                                 Dictionary<string, List<ISlot>> initializedTokens = new Dictionary<string, List<ISlot>>();
                                 Dictionary<string, string> initializedTokenAtrMap = new Dictionary<string, string>();
 
@@ -238,9 +249,6 @@ namespace Tokens
                         finally
                         {
                             Log.Debug("Finished reloading tokens");
-                            // The flag is cleared even when the reload throws, so a failed reload
-                            // is not retried until another change event or an explicit refresh.
-                            tokensChanged = false;
                         }
                     }
                     else
@@ -336,9 +344,9 @@ namespace Tokens
                     if (HexUtils.AreEqual(atr, expectedAtr, expectedAtrMask))
                     {
                         // The class name must be a full type name within this assembly. Otherwise
-                        // GetType returns null and CreateInstance throws an ArgumentNullException,
-                        // which is not a TokenException.
-                        token = (IToken)Activator.CreateInstance(typeof(TokenManager).Assembly.GetType(classToInstantiate));
+                        // a TokenException is thrown, which skips only this token.
+                        token = (IToken)Activator.CreateInstance(typeof(TokenManager).Assembly.GetType(classToInstantiate)
+                            ?? throw new TokenException(String.Format("Unknown token implementation: {0}", classToInstantiate)));
                     }
                 }
             }
@@ -401,7 +409,7 @@ namespace Tokens
         }
 
         /// <summary>
-        /// Returns null when no library paths are configured, which leaves GetAvailableTokens and
+        /// Returns null when no configured library path exists, which leaves GetAvailableTokens and
         /// GetAvailableReaders returning null.
         /// </summary>
         private IPkcs11Library LoadPKCS11Library()
@@ -412,11 +420,13 @@ namespace Tokens
             if (libraryPath != null)
             {
                 Log.Debug("Loading PKCS#11 library ({0})", libraryPath);
-                pkcs11LibraryResult = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded);
                 String dllFolder = Directory.GetParent(libraryPath).FullName;
-                // Appends the library's folder to this process's PATH so the native library can
-                // find its own DLLs.
-                Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";" + dllFolder);
+                // Appends the library's folder to this process's PATH, once and before the library
+                // is loaded, so the native library can find its own DLLs.
+                string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+                if (!path.Split(Path.PathSeparator).Contains(dllFolder))
+                    Environment.SetEnvironmentVariable("PATH", path + Path.PathSeparator + dllFolder);
+                pkcs11LibraryResult = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded);
             }
 
             return pkcs11LibraryResult;
@@ -457,8 +467,7 @@ namespace Tokens
         /// <returns>The path to the first PKCS#11 library found on the local file system.</returns>
         private string GetPKCS11LibraryPath()
         {
-            // If no configured path exists, this returns the last path checked rather than null,
-            // and loading then fails on the missing file.
+            // If no configured path exists, this returns null and no library is loaded.
             string libraryPath = null;
             foreach (string pkcs11LibraryPath in LocalSettings.Pkcs11LibraryPaths)
             {
@@ -468,6 +477,7 @@ namespace Tokens
                 {
                     break;
                 }
+                libraryPath = null;
             }
             Log.Debug("Returning PKCS#11 library path: {0}", libraryPath);
 
@@ -669,13 +679,17 @@ namespace Tokens
             }
 
             List<ReaderInfo> readers = new List<ReaderInfo>();
+            // A copy taken under the reload lock, so a reload on another thread cannot change it
+            // while the slots below are matched.
+            List<IToken> tokens;
+            lock (loadTokensMutex) tokens = availableTokens?.ToList();
 
             foreach (ISlot slot in initializedSlots.Values)
             {
                 var tokenPresent = slot.GetSlotInfo().SlotFlags.TokenPresent;
                 var tokenId = tokenPresent ? slot.GetTokenInfo().SerialNumber : null;
                 // This uses the cached list from the last reload and does not refresh it.
-                foreach (IToken token in availableTokens ?? new List<IToken>())
+                foreach (IToken token in tokens ?? new List<IToken>())
                 {
                     // The indexer throws if a token has no Authentication slot, and that exception
                     // is not caught here.

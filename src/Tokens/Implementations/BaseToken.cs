@@ -351,13 +351,12 @@ namespace Tokens.Implementations
 			ISession session = GetSession(type, SessionType.ReadWrite, 0);
 			StringUtils.ProcessSecureString(pin, (pinBuf) =>
 			{
-				// The Signature PIN is presented as CKU_CONTEXT_SPECIFIC, the user type PKCS#11
-				// uses for keys marked CKA_ALWAYS_AUTHENTICATE. All other types log in as a normal
-				// user.
+				// The Signature PIN also logs in as a normal user, on its own slot's session: a token
+				// accepts CKU_CONTEXT_SPECIFIC only inside an operation that asks for it.
 				if(type == PinType.Signature)
 				{
-					Log.Debug("Calling C_Login as CKU_CONTEXT_SPECIFIC");
-					session.Login(CKU.CKU_CONTEXT_SPECIFIC, pinBuf);
+					Log.Debug("Calling C_Login as CKU_USER for the signature PIN");
+					session.Login(CKU.CKU_USER, pinBuf);
 				}
 				else
 				{

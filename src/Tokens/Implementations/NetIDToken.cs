@@ -140,14 +140,14 @@ namespace  Tokens.Implementations
             try
             {
                 var session = GetSession(PinType.Authentication, SessionType.ReadOnly);
-                // The object must be a token data object with this exact label; with
-                // throwIfNotFound set, a missing object raises instead of returning null.
+                // The object must be a token data object with this exact label; a missing object
+                // gives null, and the slot's serial number below is used.
                 var serialNumberObject = FindOneObject(session, new List<IObjectAttribute>()
                 {
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, SERIAL_NUMBER_OBJECT_LABEL),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA)
-                }, "serial number object", throwIfNotFound: true);
+                }, "serial number object", throwIfNotFound: false);
                 if (serialNumberObject != null)
                 {
                     var serialNumberBytes = GetAttributeAsByteArray(session, serialNumberObject, CKA.CKA_VALUE);
@@ -162,9 +162,7 @@ namespace  Tokens.Implementations
             }
             catch (Exception e)
             {
-                // Any failure in lookup or reading, including a missing object, is wrapped as a
-                // TokenException, so the fallback below is reached only when the lookup returns
-                // null.
+                // Any failure in lookup or reading is wrapped as a TokenException.
                 throw new Models.Exceptions.TokenException("Error during call to GetSerialNumber", e);
             }
 

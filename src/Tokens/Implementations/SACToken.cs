@@ -73,59 +73,67 @@ namespace Tokens.Implementations
             // Unblocking needs a read/write session because the PIN is written.
             var pin = GetSession(type, SessionType.ReadWrite);
 
-            if (type == PinType.Signature)
+            try
             {
-                // Stays at the default of 3 unless the token reports its own maximum below.
-                var signaturePinMaxRetries = DEFAULT_SIGNATURE_PIN_MAX_RETRIES;
-
-                // Init PIN must be executed with role 4 to actually set the PIN, if not, it only sets the unblock PIN
-                Log.Debug("Calling C_Login as ETCKU_ROLE_4");
-                // This login must come before GetHwFeatureObject and ETC_InitPIN, because both run
-                // in the role 4 session that this login opens.
-                StringUtils.ProcessSecureString(puk, pukBuf => { pin.Login((CKU) ETCKU_ROLE_4, pukBuf); });
-
-                // Read PIN max retries from token
-                var hwObjectHandle = GetHwFeatureObject(pin);
-                if (hwObjectHandle != null)
+                if (type == PinType.Signature)
                 {
-                    var pinMaxAttributeList = pin.GetAttributeValue(hwObjectHandle,
-                        new List<CKA> {(CKA)ETCKA_RETRY_IMPORT_PIN_MAX});
-                    // Reuses the token's configured maximum so the unblocked PIN gets the same
-                    // retry limit it had before.
-                    signaturePinMaxRetries = pinMaxAttributeList[0].GetValueAsUlong();
-                    Log.Debug("Read signature PIN max retries from token: {0}", signaturePinMaxRetries);
-                }
-                else
-                    Log.Warn("Could not find H/W feature object on token. Using default signature PIN max retries: {0}",
-                        DEFAULT_SIGNATURE_PIN_MAX_RETRIES);
+                    // Stays at the default of 3 unless the token reports its own maximum below.
+                    var signaturePinMaxRetries = DEFAULT_SIGNATURE_PIN_MAX_RETRIES;
 
-                // Init PIN only works with Men&Crypto's C_InitPin function
-                StringUtils.ProcessSecureString(newPin, newPinBuf =>
-                {
-                    var rv = (CKR) ETC_InitPIN(pin.SessionId, newPinBuf, (ulong) newPinBuf.Length, signaturePinMaxRetries,
-                        false);
-                    // The native call does not throw, so a non-OK return is turned into a
-                    // Pkcs11Exception here.
-                    if (rv != CKR.CKR_OK) throw new Pkcs11Exception("ETC_InitPIN", rv);
-                });
-            }
-            else
-            {
-                // Authentication PIN path: the PUK is the SO PIN, and standard C_InitPIN resets
-                // the user PIN.
-                StringUtils.ProcessSecureString(puk, pukBuf =>
-                {
+                    // Init PIN must be executed with role 4 to actually set the PIN, if not, it only sets the unblock PIN
+                    Log.Debug("Calling C_Login as ETCKU_ROLE_4");
+                    // This login must come before GetHwFeatureObject and ETC_InitPIN, because both run
+                    // in the role 4 session that this login opens.
+                    StringUtils.ProcessSecureString(puk, pukBuf => { pin.Login((CKU) ETCKU_ROLE_4, pukBuf); });
+
+                    // Read PIN max retries from token
+                    var hwObjectHandle = GetHwFeatureObject(pin);
+                    if (hwObjectHandle != null)
+                    {
+                        var pinMaxAttributeList = pin.GetAttributeValue(hwObjectHandle,
+                            new List<CKA> {(CKA)ETCKA_RETRY_IMPORT_PIN_MAX});
+                        // Reuses the token's configured maximum so the unblocked PIN gets the same
+                        // retry limit it had before.
+                        signaturePinMaxRetries = pinMaxAttributeList[0].GetValueAsUlong();
+                        Log.Debug("Read signature PIN max retries from token: {0}", signaturePinMaxRetries);
+                    }
+                    else
+                        Log.Warn("Could not find H/W feature object on token. Using default signature PIN max retries: {0}",
+                            DEFAULT_SIGNATURE_PIN_MAX_RETRIES);
+
+                    // Init PIN only works with Men&Crypto's C_InitPin function
                     StringUtils.ProcessSecureString(newPin, newPinBuf =>
                     {
-                        Log.Debug("Calling C_Login as CKU_SO");
-                        pin.Login(CKU.CKU_SO, pukBuf);
-                        pin.InitPin(newPinBuf);
+                        var rv = (CKR) ETC_InitPIN(pin.SessionId, newPinBuf, (ulong) newPinBuf.Length, signaturePinMaxRetries,
+                            false);
+                        // The native call does not throw, so a non-OK return is turned into a
+                        // Pkcs11Exception here.
+                        if (rv != CKR.CKR_OK) throw new Pkcs11Exception("ETC_InitPIN", rv);
                     });
-                });
+                }
+                else
+                {
+                    // Authentication PIN path: the PUK is the SO PIN, and standard C_InitPIN resets
+                    // the user PIN.
+                    StringUtils.ProcessSecureString(puk, pukBuf =>
+                    {
+                        StringUtils.ProcessSecureString(newPin, newPinBuf =>
+                        {
+                            Log.Debug("Calling C_Login as CKU_SO");
+                            pin.Login(CKU.CKU_SO, pukBuf);
+                            pin.InitPin(newPinBuf);
+                        });
+                    });
+                }
+            }
+            catch
+            {
+                // A step that fails after the privileged login must not leave the session logged
+                // in; Logout tolerates a session that never got logged in.
+                Logout(type);
+                throw;
             }
 
-            // Logout is only reached on success. If any step above throws, the session stays
-            // logged in.
             pin.Logout();
         }
 

@@ -147,6 +147,8 @@ namespace Tokens.Implementations
         {
             VerifyInitialized();
             VerifyPINType(type);
+            // A blocked PUK is not tried at all, so a correct PUK cannot refill the counters.
+            if (pukRetries == 0) throw new Pkcs11Exception("C_Login", CKR.CKR_PIN_LOCKED);
             CloseAllSessions(); // If someone else entered wrong PUK during removal of our session fails with CKR_SESSION_READ_ONLY
 
             Exception deferredPkcs11Exception = null;
@@ -187,12 +189,14 @@ namespace Tokens.Implementations
             catch (Pkcs11Exception exc)
             {
                 // Only a wrong PUK uses up a try. Once the counter is zero, every later call
-                // throws CKR_PIN_LOCKED even after the SO login succeeds.
+                // throws CKR_PIN_LOCKED.
                 if (exc.RV == CKR.CKR_PIN_INCORRECT &&
                     pukRetries >
                     0) // We handle the PUK retries in the module because it's impossible to increase the number of retries for the PUK
                     pukRetries--;
                 deferredPkcs11Exception = exc;
+                // A step that fails after the SO login must not leave the session logged in.
+                Logout(type);
             }
 
             if (pukRetries ==
