@@ -71,7 +71,7 @@ namespace Tokens.Implementations
             VerifyPINType(type);
             CloseAllSessions(); // If someone else entered wrong PIN during removal of our session fails with CKR_SESSION_READ_ONLY
             // Unblocking needs a read/write session because the PIN is written.
-            var pin = GetSession(type, SessionType.ReadWrite);
+            var session = GetSession(type, SessionType.ReadWrite);
 
             try
             {
@@ -84,13 +84,13 @@ namespace Tokens.Implementations
                     Log.Debug("Calling C_Login as ETCKU_ROLE_4");
                     // This login must come before GetHwFeatureObject and ETC_InitPIN, because both run
                     // in the role 4 session that this login opens.
-                    StringUtils.ProcessSecureString(puk, pukBuf => { pin.Login((CKU) ETCKU_ROLE_4, pukBuf); });
+                    StringUtils.ProcessSecureString(puk, pukBuf => { session.Login((CKU) ETCKU_ROLE_4, pukBuf); });
 
                     // Read PIN max retries from token
-                    var hwObjectHandle = GetHwFeatureObject(pin);
+                    var hwObjectHandle = GetHwFeatureObject(session);
                     if (hwObjectHandle != null)
                     {
-                        var pinMaxAttributeList = pin.GetAttributeValue(hwObjectHandle,
+                        var pinMaxAttributeList = session.GetAttributeValue(hwObjectHandle,
                             new List<CKA> {(CKA)ETCKA_RETRY_IMPORT_PIN_MAX});
                         // Reuses the token's configured maximum so the unblocked PIN gets the same
                         // retry limit it had before.
@@ -104,7 +104,7 @@ namespace Tokens.Implementations
                     // Init PIN only works with Men&Crypto's C_InitPin function
                     StringUtils.ProcessSecureString(newPin, newPinBuf =>
                     {
-                        var rv = (CKR) ETC_InitPIN(pin.SessionId, newPinBuf, (ulong) newPinBuf.Length, signaturePinMaxRetries,
+                        var rv = (CKR) ETC_InitPIN(session.SessionId, newPinBuf, (ulong) newPinBuf.Length, signaturePinMaxRetries,
                             false);
                         // The native call does not throw, so a non-OK return is turned into a
                         // Pkcs11Exception here.
@@ -120,8 +120,8 @@ namespace Tokens.Implementations
                         StringUtils.ProcessSecureString(newPin, newPinBuf =>
                         {
                             Log.Debug("Calling C_Login as CKU_SO");
-                            pin.Login(CKU.CKU_SO, pukBuf);
-                            pin.InitPin(newPinBuf);
+                            session.Login(CKU.CKU_SO, pukBuf);
+                            session.InitPin(newPinBuf);
                         });
                     });
                 }
@@ -134,7 +134,7 @@ namespace Tokens.Implementations
                 throw;
             }
 
-            pin.Logout();
+            session.Logout();
         }
 
         public override void Login(PinType type, SecureString pin)
@@ -363,7 +363,7 @@ namespace Tokens.Implementations
 
         public override string GetSerialNumber()
         {
-            string sithsSeriallNumber = null;
+            string sithsSerialNumber = null;
             try
             {
                 // The serial number is always taken from the authentication slot, whatever PIN
@@ -372,7 +372,7 @@ namespace Tokens.Implementations
 
                 // Siths card S5.3.1.7.5 check: “Used only when Type=SITHS. The serial number of the Smart card.”
                 if (label != null && label.StartsWith(SITHS_TOKEN_LABEL_PREFIX))
-                    sithsSeriallNumber = label.Remove(0, SITHS_TOKEN_LABEL_PREFIX.Length).Trim();
+                    sithsSerialNumber = label.Remove(0, SITHS_TOKEN_LABEL_PREFIX.Length).Trim();
                 else
                     Log.Warn(
                         "Card serialnumber could not be read from token label. PKCS#11 serialnumber will be used.");
@@ -384,8 +384,8 @@ namespace Tokens.Implementations
 
             // When the label has no prefix, falls back to the PKCS#11 token info serial number.
             // This second read is outside the try, so its errors are not wrapped.
-            return (sithsSeriallNumber != null)
-                ? sithsSeriallNumber
+            return (sithsSerialNumber != null)
+                ? sithsSerialNumber
                 : tokenSlots[PinType.Authentication].GetTokenInfo().SerialNumber;
         }
 
