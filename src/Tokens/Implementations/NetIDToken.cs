@@ -11,7 +11,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Tokens.Models;
 
-namespace  Tokens.Implementations
+namespace Tokens.Implementations
 {
     /// <summary>
     /// Card token whose authentication and signature parts are separate slots, matched to a PIN
@@ -45,8 +45,8 @@ namespace  Tokens.Implementations
         /// as a 64-bit value and lengths as 32-bit.
         /// </summary>
         [DllImport("iidp11.dll", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern uint C_UnblockPIN(ulong session, byte[] pINData, uint pINDataLength, byte[] pUKData,
-            uint pUKDataLength);
+        internal static extern uint C_UnblockPIN(ulong session, byte[] pinData, uint pinDataLength, byte[] pukData,
+            uint pukDataLength);
 
         /// <summary>
         /// Sets a new PIN for the given type using the PUK; any non-OK return code is raised as a
@@ -67,8 +67,7 @@ namespace  Tokens.Implementations
                 {
                     // Both secrets are only exposed as buffers inside these nested callbacks.
                     StringUtils.ProcessSecureString(puk, (pukBuf) => {
-                        CKR rv;
-                        rv = (CKR)C_UnblockPIN(session.SessionId, newPinBuf, (uint)newPinBuf.Length, pukBuf,
+                        var rv = (CKR)C_UnblockPIN(session.SessionId, newPinBuf, (uint)newPinBuf.Length, pukBuf,
                             (uint)pukBuf.Length);
                         if (rv != CKR.CKR_OK)
                         {
