@@ -233,7 +233,7 @@ namespace Tokens
                             }
                             catch (Exception e)
                             {
-                                if (typeof(TokenException).IsInstanceOfType(e))
+                                if (e is TokenException)
                                 {
                                     // Rethrowing with "throw e" resets the stack trace. Any other
                                     // exception is wrapped so callers only need to catch
@@ -491,7 +491,7 @@ namespace Tokens
                 Log.Debug("Card inserted (ATR={0})", HexUtils.ToHexString(args.Atr));
                 // A short wait before the list is marked stale gives the PKCS#11 library time to
                 // notice the change. Exceptions are swallowed so the monitor thread keeps running.
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
                 // Handlers only set this flag; the actual reload happens on the next
                 // GetAvailableTokens call.
                 tokensChanged = true;
@@ -508,7 +508,7 @@ namespace Tokens
             try
             {
                 Log.Debug("Card removed");
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
                 tokensChanged = true;
                 TokensChanged?.Invoke(sender, args);
             }
@@ -563,11 +563,7 @@ namespace Tokens
 
             deviceMonitor = deviceMonitorFactory.Create(SCardScope.System);
 
-            deviceMonitor.MonitorException +=
-                (object sender, DeviceMonitorExceptionEventArgs args) =>
-                {
-                    OnCardReaderException(sender, args);
-                };
+            deviceMonitor.MonitorException += OnCardReaderException;
 
             deviceMonitor.StatusChanged +=
                 (object sender, DeviceChangeEventArgs args) =>
@@ -656,7 +652,7 @@ namespace Tokens
                     {
                         // The result is discarded; the call is made so that a token that cannot be
                         // read throws and the slot is skipped by the catch below.
-                        ITokenInfo tokenInfo = slot.GetTokenInfo();
+                        slot.GetTokenInfo();
                     }
 
                     /*

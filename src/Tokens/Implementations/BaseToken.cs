@@ -561,7 +561,7 @@ namespace Tokens.Implementations
 						session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaId),
 						session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SUBJECT, certificate.SubjectName.RawData),
 						session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, certificate.IssuerName.RawData),
-						session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, Common.Utils.HexUtils.FromHexString(certificate.SerialNumber)),
+						session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, HexUtils.FromHexString(certificate.SerialNumber)),
 						session.Factories.ObjectAttributeFactory.Create(CKA.CKA_VALUE, certificate.RawData)
 					};
 
@@ -585,7 +585,7 @@ namespace Tokens.Implementations
 			byte[] loadedCertSubjectDN = certificate.SubjectName.RawData;
 			// The serial number is turned from X509Certificate2's hex string into bytes so it can
 			// be compared with CKA_SERIAL_NUMBER.
-			byte[] loadedCertSerialNr = Common.Utils.HexUtils.FromHexString(certificate.SerialNumber);
+			byte[] loadedCertSerialNr = HexUtils.FromHexString(certificate.SerialNumber);
 			bool deleted = false;
 			foreach(PinType type in GetSupportedPINTypes())
 			{
@@ -667,7 +667,7 @@ namespace Tokens.Implementations
 			{
 				session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
 				session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ISSUER, certificate.IssuerName.RawData),
-				session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, Common.Utils.HexUtils.FromHexString(certificate.SerialNumber)),
+				session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SERIAL_NUMBER, HexUtils.FromHexString(certificate.SerialNumber)),
 				session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true)
 			};
 		}
@@ -694,7 +694,7 @@ namespace Tokens.Implementations
 			{
 				Log.Debug("Using existing key pair (Key ID = {0})", keySpec.KeyId);
 				// Get public key.
-				publicKeyHandle = FindOneObject(session, GetKeySearchTemplate(session, ckaId, false), string.Format("public key with CKA_ID = {0}", Common.Utils.HexUtils.ToHexString(ckaId)), true);
+				publicKeyHandle = FindOneObject(session, GetKeySearchTemplate(session, ckaId, false), string.Format("public key with CKA_ID = {0}", HexUtils.ToHexString(ckaId)), true);
 			}
 			else
 			{
@@ -763,7 +763,7 @@ namespace Tokens.Implementations
 				if(res.Count > 0)
 				{
 					ckaId = res[0].GetValueAsByteArray();
-					Log.Debug("Read CKA_ID for certificate from token (CKA_ID={0}, Serialnumber={1}, Issuer={2})", Common.Utils.HexUtils.ToHexString(ckaId), certificate.SerialNumber, certificate.IssuerName.Name);
+					Log.Debug("Read CKA_ID for certificate from token (CKA_ID={0}, Serialnumber={1}, Issuer={2})", HexUtils.ToHexString(ckaId), certificate.SerialNumber, certificate.IssuerName.Name);
 				}
 				else
 				{

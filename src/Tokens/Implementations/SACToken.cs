@@ -436,14 +436,14 @@ namespace Tokens.Implementations
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, true),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SENSITIVE, true),
-                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DECRYPT, keySpec.Type == Token.Models.KeySpecType.Auth),
-                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DERIVE, keySpec.Type == Token.Models.KeySpecType.Auth),
+                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DECRYPT, keySpec.Type == KeySpecType.Auth),
+                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_DERIVE, keySpec.Type == KeySpecType.Auth),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, true),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN_RECOVER, true),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_UNWRAP, true),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ckaId),
                     session.Factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, keySpec.KeyId),
-                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ALWAYS_AUTHENTICATE, keySpec.Type == Token.Models.KeySpecType.Sign),
+                    session.Factories.ObjectAttributeFactory.Create(CKA.CKA_ALWAYS_AUTHENTICATE, keySpec.Type == KeySpecType.Sign),
                     session.Factories.ObjectAttributeFactory.Create((CKA) ETCKA_CONTAINER_INDEX, containerIndex)
                 };
 
