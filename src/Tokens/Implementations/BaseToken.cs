@@ -353,16 +353,8 @@ namespace Tokens.Implementations
 			{
 				// The Signature PIN also logs in as a normal user, on its own slot's session: a token
 				// accepts CKU_CONTEXT_SPECIFIC only inside an operation that asks for it.
-				if(type == PinType.Signature)
-				{
-					Log.Debug("Calling C_Login as CKU_USER for the signature PIN");
-					session.Login(CKU.CKU_USER, pinBuf);
-				}
-				else
-				{
-					Log.Debug("Calling C_Login as CKU_USER");
-					session.Login(CKU.CKU_USER, pinBuf);
-				}
+				Log.Debug("Calling C_Login as CKU_USER");
+				session.Login(CKU.CKU_USER, pinBuf);
 			});
 		}
 
