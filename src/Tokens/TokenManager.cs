@@ -471,13 +471,12 @@ namespace Tokens
             string libraryPath = null;
             foreach (string pkcs11LibraryPath in LocalSettings.Pkcs11LibraryPaths)
             {
-                libraryPath = pkcs11LibraryPath;
                 Log.Debug("Checking PKCS#11 library path: {0}", pkcs11LibraryPath);
-                if (File.Exists(libraryPath))
+                if (File.Exists(pkcs11LibraryPath))
                 {
+                    libraryPath = pkcs11LibraryPath;
                     break;
                 }
-                libraryPath = null;
             }
             Log.Debug("Returning PKCS#11 library path: {0}", libraryPath);
 
